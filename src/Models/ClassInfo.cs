@@ -1,0 +1,6 @@
+namespace ClassMasterWPF.Models;
+public class ClassInfo
+{
+    public int Id { get; set; }
+    public string ClassName { get; set; } = "";
+}
