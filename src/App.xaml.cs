@@ -15,6 +15,14 @@ namespace ClassMasterWPF
             // which .NET 8 lacks by default.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             CacheService.EnsureDirs();
+            // CLASSMASTER_SERVER（服务器根地址）同时指定学校接口、对象存储与更新清单。
+            var server = Environment.GetEnvironmentVariable("CLASSMASTER_SERVER")?.TrimEnd('/');
+            if (!string.IsNullOrEmpty(server))
+            {
+                ApiService.BaseUrl = server;
+                OssService.BaseUrl = server;
+                UpdateService.ManifestUrl = server + "/version.json";
+            }
             Resources["CardSettings"] = CardSettingsService.Current;
             // Marking Handled keeps the app running after an unexpected UI-thread error; only the
             // message and type name are shown.

@@ -8,7 +8,7 @@ using ClassMasterWPF.Models;
 namespace ClassMasterWPF.Services;
 
 /// <summary>班级小助手 API 服务（HTTP JSON）。</summary>
-public static class ApiService
+public static partial class ApiService
 {
     private const string AuthHeader = "X-Auth-Token";
     public const int MaxCustomScore = 5;

@@ -37,8 +37,9 @@ public static class ExamAppealService
 
     private static HttpRequestMessage Req(HttpMethod method, string url, string teacherName, object? body = null)
     {
-        var req = new HttpRequestMessage(method, "https://exam-server.example".TrimEnd('/') + url);
-        req.Headers.Add("X-Device-Key", "YOUR_DEVICE_KEY");
+        var settings = ScaninSettings.Load();
+        var req = new HttpRequestMessage(method, (settings.ExamBaseUrl ?? "").TrimEnd('/') + url);
+        req.Headers.Add("X-Device-Key", settings.DeviceSecret ?? "");
         if (body != null)
             req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         return req;

@@ -17,7 +17,7 @@ namespace ClassMasterWPF.Services;
 public static class UpdateService
 {
     /// <summary>更新清单地址。</summary>
-    const string ManifestUrl = "https://updates.example/version.json";
+    public static string ManifestUrl = "https://updates.example/version.json";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
     public static string WorkDir => Path.Combine(
