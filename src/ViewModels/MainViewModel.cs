@@ -151,6 +151,8 @@ public partial class MainViewModel : ObservableObject
                     OnChanged = () => _ = ReloadStudentsAsync()
                 });
             }
+            // 偏好班级：标记并默认选中
+            foreach (var c in Classes.Where(c => c.Id == prefs.Item2)) { c.IsPreferred = true; c.IsSelected = true; }
             _bulk = false;
 
             Rules.Clear();

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             CardSettingsService.Save();
         };
 
-        Loaded += async (_, _) => await _vm.LoadAsync();
+        Loaded += async (_, _) => { await _vm.LoadAsync(); _vm.BeginSilentUpdateCheck(); };
     }
 
     // 去掉窗口的系统菜单（标题栏按钮）
