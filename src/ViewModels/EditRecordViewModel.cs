@@ -76,7 +76,7 @@ public partial class EditRecordViewModel : ObservableObject
 
         try
         {
-            await ApiService.UpdateRecordAsync(Rec.Id, ruleId: rule.Id);
+            await ApiService.UpdateRecordAsync(Rec.Id, rule.Id, null, null);
             // Edited is set only after the request returns; on an exception it stays false and
             // OnDone is not invoked.
             Edited = true;
@@ -124,7 +124,7 @@ public partial class EditRecordViewModel : ObservableObject
         try
         {
             // The sign is applied here: sign -1 with n 4 sends -4.
-            await ApiService.UpdateRecordAsync(Rec.Id, score: sign * n, reason: reason);
+            await ApiService.UpdateRecordAsync(Rec.Id, null, sign * n, reason);
             Edited = true;
             OnDone?.Invoke();
         }

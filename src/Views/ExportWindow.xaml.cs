@@ -51,7 +51,7 @@ namespace ClassMasterWPF.Views
                 csv.AppendLine("学生姓名," + string.Join(",", taughtDates));
                 // Rows follow the order of students, and columns follow the order of dates after
                 // filtering.
-                foreach (var (studentName, _) in students)
+                foreach (var (_, studentName) in students)
                 {
                     var row = new List<string> { studentName };
                     foreach (var d in taughtDates)
