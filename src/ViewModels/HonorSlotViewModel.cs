@@ -6,7 +6,7 @@ namespace ClassMasterWPF.ViewModels;
 
 public partial class HonorSlotViewModel : ObservableObject
 {
-    public HonorService.Slot Slot { get; set; } = null!;
+    public HonorService.Slot Slot { get; set; }
     public string Label { get; set; } = "";
     public string Key { get; set; } = "";
     [ObservableProperty] BitmapImage? image;
