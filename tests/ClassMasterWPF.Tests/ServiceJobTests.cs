@@ -9,8 +9,11 @@ namespace ClassMasterWPF.Tests;
 
 /// <summary>The program's jobs through its own service classes, against the server stand-in.</summary>
 [Collection("stand-in")]
-public class ServiceJobTests(StandIn server)
+public class ServiceJobTests
 {
+    private readonly StandIn server;
+    public ServiceJobTests(StandIn server) { this.server = server; server.PointServices(); }
+
     private const string Cs1 = "计科2301", Cs2 = "计科2302", Sw1 = "软件2301";
     private static readonly HttpClient Phone = new();
 

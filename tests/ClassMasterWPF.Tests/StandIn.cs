@@ -4,6 +4,9 @@ using ClassMasterWPF.Services;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
+// The services keep their settings and the login in static fields: no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ClassMasterWPF.Tests;
 
 /// <summary>
@@ -24,6 +27,12 @@ public sealed class StandIn : IAsyncLifetime
         _app = StubServer.Build("http://127.0.0.1:0");
         await _app.StartAsync();
         Base = _app.Urls.First().TrimEnd('/');
+        PointServices();
+    }
+
+    /// <summary>Points the services at the stand-in (again: other tests may have re-pointed a static setting).</summary>
+    public void PointServices()
+    {
         ApiService.BaseUrl = Base;
         OssService.BaseUrl = Base;
         UpdateService.ManifestUrl = Base + "/version.json";
