@@ -399,5 +399,10 @@ public class ServiceJobTests
         Assert.Equal(info.Size, new FileInfo(zip).Length);
         using var archive = ZipFile.OpenRead(zip);
         Assert.Contains(archive.Entries, e => e.Name == "ClassMasterWPF.dll");
+
+        info.DownloadUrl = server.Base + "/updates/missing.zip";
+        await Assert.ThrowsAsync<UpdateException>(() => UpdateService.DownloadAsync(info, pct));
+        UpdateService.ManifestUrl = server.Base + "/api/rules";   // JSON without a version
+        await Assert.ThrowsAsync<UpdateException>(() => UpdateService.CheckAsync());
     }
 }
