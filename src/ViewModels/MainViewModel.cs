@@ -641,8 +641,8 @@ public partial class MainViewModel : ObservableObject
     private void OpenRules()
     {
         new RuleManagerWindow { Owner = Application.Current.MainWindow }.ShowDialog();
-        // LoadAsync rebuilds the class list with every class unticked, so the current class ticks
-        // are cleared after this window closes.
+        // LoadAsync rebuilds the class list with only the preferred class ticked, so the other
+        // class ticks are cleared after this window closes.
         _ = LoadAsync();   // 关闭后刷新规则列表（增删改名称后立即同步）
     }
 
@@ -681,7 +681,7 @@ public partial class MainViewModel : ObservableObject
     {
         // 窗口关闭后刷新主界面（分数头像 + 班级列表，修改头像/班级选择会反映）
         new PersonalCenterWindow(this) { Owner = Application.Current.MainWindow }.ShowDialog();
-        // Same full LoadAsync as after the rule manager: class ticks are rebuilt unticked.
+        // Same full LoadAsync as after the rule manager: only the preferred class stays ticked.
         _ = LoadAsync();
     }
 
