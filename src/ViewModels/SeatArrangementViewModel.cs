@@ -127,7 +127,7 @@ public partial class SeatArrangementViewModel : ObservableObject
         CardSettingsService.Current.PropertyChanged += (_, e) =>
         {
             // Only a seat-width change affects band widths; other settings changes are ignored.
-            if (e.PropertyName == nameof(CardSettingsService.SeatButtonWidth))
+            if (e.PropertyName == nameof(CardSettings.SeatButtonWidth))
                 RebuildBandLabels();
         };
 
@@ -474,7 +474,8 @@ public partial class SeatArrangementViewModel : ObservableObject
         }
         if (leftovers.Count > 0)
         {
-            var anySeats = _seats.Where(s => s.Exists)
+            // 只补到各色带排完后仍空着的座位上
+            var anySeats = _seats.Where(s => s.Exists && !result.Any(p => p.Item1 == s))
                 .OrderBy(s => s.Row).ThenBy(s => s.Col).ToList();
             result.AddRange(PlanFill(anySeats, leftovers));
         }

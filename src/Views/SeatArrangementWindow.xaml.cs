@@ -289,11 +289,11 @@ namespace ClassMasterWPF.Views
         // ---------------------------------------------------------------
         // 顶部 / 底部 工具栏
         // ---------------------------------------------------------------
-        // 切换视图模式：指派座位 ⇄ 扫码点名
+        // 切换视图模式：学生视角 ⇄ 教师视角
         private void ToggleView_Click(object sender, RoutedEventArgs e)
-            => _vm.ViewMode = _vm.ViewMode == SeatArrangementViewModel.SeatViewMode.Assign
-                ? SeatArrangementViewModel.SeatViewMode.Checkin
-                : SeatArrangementViewModel.SeatViewMode.Assign;
+            => _vm.ViewMode = _vm.ViewMode == SeatArrangementViewModel.SeatViewMode.Student
+                ? SeatArrangementViewModel.SeatViewMode.Teacher
+                : SeatArrangementViewModel.SeatViewMode.Student;
 
         private void SeatAppearance_Click(object sender, RoutedEventArgs e)
         {
