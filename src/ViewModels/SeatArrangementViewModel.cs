@@ -284,6 +284,9 @@ public partial class SeatArrangementViewModel : ObservableObject
             AutoSave();
         // This must be set before BuildRoom and TryLoadAuto, because SeatsFile is derived from it.
         _activeRoom = value.Name;
+        // 撤销快照按座位序号记录，只对原格局有效
+        _undoStack.Clear();
+        OnPropertyChanged(nameof(CanUndo));
         var settings = CardSettingsService.Current;
         // Setting CurrentSeatColor also recolours the old seats through OnCurrentSeatColorChanged
         // before BuildRoom replaces them.
@@ -450,12 +453,14 @@ public partial class SeatArrangementViewModel : ObservableObject
     List<(SeatItem Seat, string Id, string Name)> PlanFullArrangement(Random rnd)
     {
         var result = new List<(SeatItem, string, string)>();
+        // 在座位表里改成请假/休学的学生不再排座
+        var active = _students.Where(s => _studentVmById[s.Id].IsNormal).ToList();
         if (_bands.Count == 0)
         {
             // 单班：全员乱序后按座位顺序排（附带低优先级处理）
             var seats = _seats.Where(s => s.Exists)
                 .OrderBy(s => s.Row).ThenBy(s => s.Col).ToList();
-            var pool = _students.OrderBy(_ => rnd.Next()).ToList();
+            var pool = active.OrderBy(_ => rnd.Next()).ToList();
             result.AddRange(PlanFill(seats, pool));
             return result;
         }
@@ -465,7 +470,7 @@ public partial class SeatArrangementViewModel : ObservableObject
         {
             var bandSeats = _seats.Where(s => s.Exists && s.Col >= start && s.Col <= end)
                 .OrderBy(s => s.Row).ThenBy(s => s.Col).ToList();
-            var bandPool = _students.Where(s => s.ClassName == className).OrderBy(_ => rnd.Next()).ToList();
+            var bandPool = active.Where(s => s.ClassName == className).OrderBy(_ => rnd.Next()).ToList();
             result.AddRange(PlanFill(bandSeats, bandPool));
             // PlanFill removes every student it places from bandPool, so what is left here is
             // exactly the students this band had no seat for; they are collected and seated after

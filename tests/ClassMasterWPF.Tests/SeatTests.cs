@@ -125,6 +125,35 @@ public class SeatTests : IDisposable
     }
 
     [Fact]
+    public void ChangingRoom_ClearsUndo_SoNoOtherRoomsChartIsLaidBack()
+    {
+        var vm = Open(Class("A", 12));
+        vm.SelectedRoom = SeatArrangementViewModel.AllRooms.First(r => r.Name.StartsWith("实训室706"));
+        vm.GenerateCommand.Execute(null);
+        Assert.True(vm.CanUndo);
+
+        vm.SelectedRoom = SeatArrangementViewModel.AllRooms.First(r => r.Name.StartsWith("知行楼"));
+        Assert.False(vm.CanUndo);
+        vm.Undo();
+        Assert.Empty(Layout(vm));
+    }
+
+    [Fact]
+    public void Generate_LeavesOutStudentsSetToLeaveInTheChart()
+    {
+        var students = Class("A", 5);
+        var vm = Open(students);
+        vm.GenerateCommand.Execute(null);
+        // What the seat menu does once the server accepted 请假.
+        students[2].Model.Status = "leave";
+        vm.RemoveStudentFromSeats(students[2].Model.Id);
+
+        vm.GenerateCommand.Execute(null);
+        Assert.Equal(4, Layout(vm).Count);
+        Assert.DoesNotContain(students[2].Model.Id, Layout(vm).Keys);
+    }
+
+    [Fact]
     public void Layout_IsSavedPerRoomAndRestored_InactiveStudentsDropped()
     {
         var students = Class("A", 6);
