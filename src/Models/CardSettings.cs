@@ -12,6 +12,8 @@ public class CardSettings : ObservableObject
     public double DutyFontSize { get => _dutyFontSize; set => SetProperty(ref _dutyFontSize, value); }
     public double HonorFontSize { get => _honorFontSize; set => SetProperty(ref _honorFontSize, value); }
     public double DutyBadgeCornerRadius { get => _dutyBadgeCornerRadius; set => SetProperty(ref _dutyBadgeCornerRadius, value); }
+    // 写在卡片尺寸之后，读回时才不会被 CardWidth 的 setter 重置
+    [JsonPropertyOrder(1)]
     public double AvatarSize { get => _avatarSize; set => SetProperty(ref _avatarSize, Math.Clamp(value, 20, MaxAvatarSide)); }
 
     public double MaxAvatarSide => Math.Min(Math.Max(20, CardWidth - 2), Math.Max(20, CardHeight - 35));
@@ -114,11 +116,12 @@ public class CardSettings : ObservableObject
         DutyFontSize = 9;
         HonorFontSize = 11;
         DutyBadgeCornerRadius = 14;
-        // AvatarSize 在 CardWidth/CardHeight 设置时已被自动 clamp，跳过赋值
-        CardWidth = 80;                  // 触发 AvatarSize 重算
+        // 卡片尺寸不变时 setter 不会重算 AvatarSize，所以在尺寸之后单独恢复
+        CardWidth = 80;
         CheckBoxSize = 13;
         InitialFontSize = 24;
-        CardHeight = 140;                // 触发 AvatarSize 重算
+        CardHeight = 140;
+        AvatarSize = MaxAvatarSide;
         DialogAvatarSize = 64;
         DialogNameFontSize = 20;
         DialogTotalScoreFontSize = 16;

@@ -116,7 +116,7 @@ public partial class HistoryViewModel : ObservableObject
             var page = await LoadPageAsync();
             if (page == null) return;
             var all = RecordFilter.Apply(page.Records, FilterKind).AsEnumerable();
-            // Date bounds are applied only to the page already fetched, at most _pageSize records.
+            // Date bounds are applied in memory to the fetched 70-day window.
             if (StartDate.HasValue) all = all.Where(r => r.CreatedAt >= StartDate.Value);
             // Adding a day to the end date includes the whole end day, not just its midnight.
             if (EndDate.HasValue) all = all.Where(r => r.CreatedAt <= EndDate.Value.AddDays(1));
@@ -139,7 +139,7 @@ public partial class HistoryViewModel : ObservableObject
         // first entry added in InitFilters.
         var ids = SelectedClass == "全部班级" ? null
             : new List<string> { SelectedClass };
-        return ApiService.GetRecentRecordsPageAsync(_pageSize, ids, FilterKind);
+        return ApiService.GetRecentRecordsPageAsync(70, ids, FilterKind);
     }
 
     void SetRows(List<RecordItem> rows)

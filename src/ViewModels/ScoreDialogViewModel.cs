@@ -97,6 +97,7 @@ public partial class ScoreDialogViewModel : ObservableObject
         try
         {
             await ApiService.DeleteRecordAsync(rec.Id);
+            Changed = true;
             await LoadRecordsAsync();
         }
         catch (Exception ex) { MessageBox.Show(ex.Message, "删除失败"); }

@@ -47,6 +47,14 @@ public class RulesTests
         Assert.False(s.RoomColors.ContainsKey("不存在的教室"));
         Assert.Equal(RoomCatalog.DefaultColors["知行楼（4+4）"], s.RoomColors["知行楼（4+4）"]);
         Assert.True(s.AvatarSize <= s.MaxAvatarSide);
+
+        // A saved avatar size survives the round trip, and 恢复默认 puts it back too.
+        s.CardWidth = 120; s.CardHeight = 200; s.AvatarSize = 60;
+        Assert.Equal(60, CardSettings.FromJson(s.ToJson()).AvatarSize);
+        s.ResetToDefaults();
+        s.AvatarSize = 50;
+        s.ResetToDefaults();
+        Assert.Equal(s.MaxAvatarSide, s.AvatarSize);
     }
 
     [Fact]
