@@ -49,13 +49,14 @@ public static class ExamOssUpdate
             if (!DateTime.TryParse(text, out var deadline)) throw new Fail(400, "截止时间格式不正确");
             // "HH:mm" means today; one more than 12 hours back means tomorrow (e.g. 00:05 asked at 23:50).
             if (deadline < DateTime.Now.AddHours(-12)) deadline = deadline.AddDays(1);
-            int high = c.Int("score_high"), mid = c.Int("score_mid"), low = c.Int("score_low");
+            // A tier that is sent is used as sent, 0 included; a missing one takes its default.
+            int Tier(string key, int dflt) => c.Q(key) == "" ? dflt : c.Int(key);
             var s = new ExamSession
             {
                 Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant(),
                 Secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
-                ClassNames = names, Owner = c.Q("owner_teacher"), Deadline = deadline, DeadlineText = text,
-                High = high > 0 ? high : 3, Mid = mid > 0 ? mid : 2, Low = low > 0 ? low : 1,
+                ClassNames = names, Owner = c.Q("owner_teacher"), OwnerId = c.Int("owner_teacher_id"), Deadline = deadline, DeadlineText = text,
+                High = Tier("score_high", 3), Mid = Tier("score_mid", 2), Low = Tier("score_low", 1),
             };
             st.Sessions[s.Token] = s;
             return new JsonObject
@@ -105,6 +106,9 @@ public static class ExamOssUpdate
                 ["reason"] = $"提前{(int)left}分钟签到", ["signed_at"] = DateTime.Now.ToString("HH:mm:ss"),
             };
             s.Items.Add(item);
+            // The points go into the student's records under the teacher who opened the roll call.
+            if (st.Teacher(s.OwnerId) != null)
+                st.Records.Add(new Rec { Id = st.NextId(), StudentId = stu.Id, TeacherId = s.OwnerId, Score = score, Reason = (string)item["reason"]!, At = DateTime.Now, Source = "扫码签到" });
             return item.DeepClone();
         });
 
@@ -136,6 +140,8 @@ public static class ExamOssUpdate
         {
             var a = Appeal(c);
             a["deleted"] = 1; a["status_text"] = "已取消"; a["review_note"] = c.Q("note");
+            // Cancelling withdraws the appealed deduction itself.
+            st.Records.RemoveAll(r => r.Id.ToString() == a["record_id"]?.ToString());
             return new JsonObject { ["ok"] = true };
         });
 

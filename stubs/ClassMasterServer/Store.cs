@@ -36,7 +36,7 @@ public sealed class QrLogin { public string Status = "pending"; public int Teach
 public sealed class ExamSession
 {
     public string Token = "", Secret = "", Prefix = "EZS1", Owner = "", DeadlineText = "";
-    public List<string> ClassNames = new(); public DateTime Deadline; public bool Closed;
+    public List<string> ClassNames = new(); public DateTime Deadline; public bool Closed; public int OwnerId;
     public int High = 3, Mid = 2, Low = 1;
     public List<JsonObject> Items = new();
 }
@@ -73,6 +73,7 @@ public sealed class Store
                 Id = I(t!["id"]), Username = S(t["username"]), Password = S(t["password"]), Role = S(t["role"]),
                 Phone = S(t["phone"]), Email = S(t["email"]),
                 ClassIds = t["class_ids"]!.AsArray().Select(I).ToList(),
+                DisplayClassIds = t["display_class_ids"]?.AsArray().Select(I).ToList(), PreferredClassId = I(t["preferred_class_id"]),
             });
         foreach (var r in seed["rules"]!.AsArray()) st.Rules.Add(new RuleItem { Id = I(r!["id"]), Name = S(r["name"]), Score = I(r["score"]) });
         foreach (var s in seed["students"]!.AsArray())

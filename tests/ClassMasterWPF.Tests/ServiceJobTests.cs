@@ -58,7 +58,9 @@ public class ServiceJobTests
     {
         await AsTeacher1();
         Assert.Equal(new[] { Cs1, Cs2 }, (await ApiService.GetClassesAsync()).Select(c => c.ClassName));
-        Assert.Null((await ApiService.GetPreferencesAsync()).classIds);
+        var (seeded, seededPreferred) = await ApiService.GetPreferencesAsync();
+        Assert.Equal(new[] { 1, 2 }, seeded);
+        Assert.Equal(1, seededPreferred);
         await ApiService.SavePreferencesAsync(new List<int> { 2 }, 2);
         var (ids, preferred) = await ApiService.GetPreferencesAsync();
         Assert.Equal(new[] { 2 }, ids);
@@ -76,7 +78,7 @@ public class ServiceJobTests
         var zw = await StudentOf(Cs1, "张伟");
         Assert.Equal(("男", "2301101", "1号楼201", "班长", "浙江杭州", "normal"), (zw.Gender, zw.StudentNumber, zw.Dormitory, zw.ClassRoles, zw.NativePlace, zw.Status));
         Assert.Equal(18, zw.IdNumber.Length);
-        Assert.Equal((29, 1, 0, 1), (zw.HonorScore, zw.HonorSun, zw.HonorMoon, zw.HonorStar));   // national second 25 + school first 4
+        Assert.Equal((11, 1, 0, 1), (zw.HonorScore, zw.HonorSun, zw.HonorMoon, zw.HonorStar));   // national second 4×2 + school first 1×3
         Assert.Equal("suspend", (await StudentOf(Cs1, "赵敏")).Status);
 
         var seeded = server.Seed["records"]!.AsArray().Count(r => (int)r!["student_id"]! == int.Parse(zw.Id));
@@ -284,23 +286,23 @@ public class ServiceJobTests
     {
         await AsAdmin();
         var meta = await ApiService.GetHonorsMetaAsync();
-        Assert.Equal((4, 3, 25), (meta.Levels.Count, meta.Grades.Count, meta.Score("national", "second")));
+        Assert.Equal((4, 3, 8), (meta.Levels.Count, meta.Grades.Count, meta.Score("national", "second")));
         var stu = await StudentOf(Cs1, "李娜");
         var h = await ApiService.CreateHonorAsync(new Honor { StudentId = stu.Id, Title = "省职业技能大赛", Level = "provincial", Grade = "first", AwardedDate = "2025-05-01" });
-        Assert.Equal((15, "省级", "一等奖"), (h.Score, h.LevelLabel, h.GradeLabel));
+        Assert.Equal((9, "省级", "一等奖"), (h.Score, h.LevelLabel, h.GradeLabel));
         var (honors, total, sun, moon, star) = await ApiService.GetStudentHonorsAsync(stu.Id);
-        Assert.Equal((1, 15, 0, 1, 0), (honors.Count, total, sun, moon, star));
-        Assert.Equal((15, 1), ((await StudentOf(Cs1, "李娜")).HonorScore, (await StudentOf(Cs1, "李娜")).HonorMoon));
+        Assert.Equal((1, 9, 0, 1, 0), (honors.Count, total, sun, moon, star));
+        Assert.Equal((9, 1), ((await StudentOf(Cs1, "李娜")).HonorScore, (await StudentOf(Cs1, "李娜")).HonorMoon));
 
         h.Level = "city"; h.Grade = "third"; h.Note = "改为市级";
         var u = await ApiService.UpdateHonorAsync(h);
-        Assert.Equal((5, "市级", "改为市级"), (u.Score, u.LevelLabel, u.Note));
+        Assert.Equal((2, "市级", "改为市级"), (u.Score, u.LevelLabel, u.Note));
         h.Level = "galactic";
         await Assert.ThrowsAsync<ApiException>(() => ApiService.UpdateHonorAsync(h));
 
         var sum = await ApiService.GetHonorsSummaryAsync(new List<string> { Cs1 });
         var row = sum.Single(x => x.Honor.Id == h.Id);
-        Assert.Equal(("李娜", Cs1, 5), (row.StudentName, row.ClassName, row.Honor.Score));
+        Assert.Equal(("李娜", Cs1, 2), (row.StudentName, row.ClassName, row.Honor.Score));
         Assert.DoesNotContain(sum, x => x.ClassName != Cs1);
 
         await ApiService.DeleteHonorAsync(h.Id);
@@ -355,6 +357,9 @@ public class ServiceJobTests
         var status = await ExamSigninService.GetStatusAsync(server.Exam, s.Token);
         Assert.Equal((2, 8), (status.Signed, status.Total));
         Assert.Equal(new[] { ("2301103", "王强", 4), ("2302201", "周杰", 4) }, status.Items.Select(i => (i.StudentNo, i.StudentName, i.Score)));
+        await AsTeacher1();   // the check-in's points stand in the student's records under the owner teacher
+        Assert.Contains(await ApiService.GetStudentRecordsAsync((await StudentOf(Cs1, "王强")).Id),
+            r => r.TeacherId == 2 && r.Score == 4 && r.Reason == status.Items[0].Reason);
 
         await ExamSigninService.CloseSessionAsync(server.Exam, s.Token);
         Assert.False((await CheckIn(s, ScaninCodeService.CurrentSlot(), "2301104")).IsSuccessStatusCode);
@@ -378,7 +383,12 @@ public class ServiceJobTests
         Assert.Contains("\"status\":\"rejected\"", await ExamAppealService.ReviewAsync(1, "teacher1", "rejected", "核实无误"));
         await Assert.ThrowsAnyAsync<Exception>(() => ExamAppealService.ReviewAsync(1, "teacher1", "accepted", ""));   // already reviewed
         await Assert.ThrowsAnyAsync<Exception>(() => ExamAppealService.CancelAsync(2, "counselor1", ""));   // someone else's
+        await AsTeacher1();
+        var appealed = server.Seed["appeals"]![1]!["record_id"]!.ToString();   // 周杰's deduction
+        Assert.Contains(await ApiService.GetStudentRecordsAsync("9"), r => r.Id == appealed);
         await ExamAppealService.CancelAsync(2, "teacher1", "扣分老师核实后取消");
+        Assert.DoesNotContain(await ApiService.GetStudentRecordsAsync("9"), r => r.Id == appealed);
+        Assert.DoesNotContain(await ApiService.GetRecentRecordsAsync(30), r => r.Id == appealed);
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => ExamAppealService.CancelAsync(2, "teacher1", ""));
         Assert.Contains("已取消", ex.Message);
     }
