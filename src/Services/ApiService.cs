@@ -133,6 +133,9 @@ public static partial class ApiService
                 string.IsNullOrEmpty(role) ? "teacher" : role, S(data, "token"));
     }
 
+    public static Task<JsonNode> RegisterAsync(string username, string password) =>
+        PostBodyAsync("/api/register", new { username, password });
+
     #endregion
 
     #region 班级

@@ -101,6 +101,29 @@ public partial class LoginViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Registers the typed user name and password as a plain teacher account; 登录 then logs in
+    /// with the same fields.
+    /// </summary>
+    [RelayCommand]
+    private async Task RegisterAsync()
+    {
+        if (string.IsNullOrWhiteSpace(Username) || string.IsNullOrEmpty(Password))
+        {
+            StatusText = "请输入用户名和密码"; return;
+        }
+        StatusText = "正在注册...";
+        try
+        {
+            await ApiService.RegisterAsync(Username, Password);
+            StatusText = "注册成功，请登录";
+        }
+        catch (Exception ex)
+        {
+            StatusText = ex.Message;
+        }
+    }
+
     public sealed class SavedCredentials
     {
         public string Username { get; set; } = "";

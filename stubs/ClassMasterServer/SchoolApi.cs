@@ -315,18 +315,28 @@ public static class SchoolApi
             return ids.Distinct().ToList();
         }
         Api("PUT", "/api/teacher/{id:int}/classes", c => { _ = c.Admin; Target(c).ClassIds = ClassIdsFrom(c); return Msg("已保存"); });
-        Api("POST", "/api/teacher", c =>
+        // Shared by the admin's 新建教师 and the login window's 注册 (role teacher, no classes).
+        Tch AddTeacher(Ctx c, string role, Func<List<int>> classIds)
         {
-            _ = c.Admin;
             var name = c.Body["username"]?.ToString().Trim() ?? "";
             var pwd = c.Body["password"]?.ToString() ?? "";
-            var role = c.Body["role"]?.ToString() ?? "teacher";
             if (name.Length == 0 || pwd.Length < 6) throw new Fail(400, "用户名不能为空，密码至少 6 位");
             if (role is not ("admin" or "teacher" or "counselor")) throw new Fail(400, "未知角色");
             if (st.Teachers.Any(t => t.Username == name)) throw new Fail(400, $"用户名 {name} 已存在");
-            var t = new Tch { Id = st.NextId(), Username = name, Password = pwd, Role = role, ClassIds = ClassIdsFrom(c) };
+            var t = new Tch { Id = st.NextId(), Username = name, Password = pwd, Role = role, ClassIds = classIds() };
             st.Teachers.Add(t);
-            return new JsonObject { ["message"] = $"已创建教师 {name}", ["id"] = t.Id };
+            return t;
+        }
+        Api("POST", "/api/teacher", c =>
+        {
+            _ = c.Admin;
+            var t = AddTeacher(c, c.Body["role"]?.ToString() ?? "teacher", () => ClassIdsFrom(c));
+            return new JsonObject { ["message"] = $"已创建教师 {t.Username}", ["id"] = t.Id };
+        });
+        Api("POST", "/api/register", c =>
+        {
+            var t = AddTeacher(c, "teacher", () => new());
+            return new JsonObject { ["message"] = "注册成功", ["id"] = t.Id };
         });
         Api("GET", "/api/teacher/profile", c => new JsonObject { ["username"] = c.Me.Username, ["phone"] = c.Me.Phone, ["email"] = c.Me.Email, ["role"] = c.Me.Role });
         Api("PUT", "/api/teacher/profile", c =>

@@ -45,4 +45,22 @@ public class StartTests
         Assert.Equal(0, opened);
         Assert.False(File.Exists(saved));
     }
+
+    [Fact]
+    public async Task Register_NewNameLogsIn_SameNameAgainShowsServerMessage()
+    {
+        int opened = 0;
+        var vm = Vm("teacher9", "pass1234", false, () => opened++);
+        await vm.RegisterCommand.ExecuteAsync(null);
+        Assert.Equal("注册成功，请登录", vm.StatusText);
+        Assert.Equal(0, opened);
+
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.Equal(1, opened);
+        Assert.Equal(("teacher9", "teacher"), (Session.Username, Session.Role));
+
+        var again = Vm("teacher9", "pass1234", false, () => opened++);
+        await again.RegisterCommand.ExecuteAsync(null);
+        Assert.Equal("用户名 teacher9 已存在", again.StatusText);
+    }
 }
