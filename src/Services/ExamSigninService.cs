@@ -91,8 +91,8 @@ public static class ExamSigninService
         int teacherId, string teacherName, int scoreHigh = 3, int scoreMid = 2, int scoreLow = 1)
     {
         EnsureBase(s);
-        // A cached token is reused as is. A new login happens only when none is held or EnsureBase
-        // has cleared it.
+        // A cached token is reused as is. A new login happens only when none is held, or EnsureBase
+        // or a 401 has cleared it.
         if (string.IsNullOrEmpty(_token)) _token = await LoginAndGetTokenAsync(s);
         Auth(_token);
         // class_name carries the first entry and class_names the full list, so a null or empty
@@ -128,6 +128,8 @@ public static class ExamSigninService
                 if (j.TryGetProperty("detail", out var detProp)) det = detProp.ToString();
             }
             catch { }
+            // A 401 means the cached login has expired: it is dropped so the next call logs in again.
+            if (resp.StatusCode == HttpStatusCode.Unauthorized) _token = "";
             // A 403 is reported as a device-key mismatch. Other failures show the server's
             // "detail" or the raw body.
             if (resp.StatusCode == HttpStatusCode.Forbidden)
@@ -171,6 +173,7 @@ public static class ExamSigninService
         req.Headers.Add("X-Device-Key", s.DeviceSecret ?? "");
         var resp = await Http.SendAsync(req);
         var txt = await resp.Content.ReadAsStringAsync();
+        if (resp.StatusCode == HttpStatusCode.Unauthorized) _token = "";
         if (!resp.IsSuccessStatusCode) throw new Exception("查询签到状态失败：" + txt[..Math.Min(120, txt.Length)]);
         var root = JsonDocument.Parse(txt).RootElement;
         var ss = new SessionStatus { Signed = GetInt(root, "signed", 0), Total = GetInt(root, "total", 0) };
@@ -197,9 +200,9 @@ public static class ExamSigninService
         req.Content = new StringContent(body, Encoding.UTF8, "application/json");
         req.Headers.Remove("X-Device-Key");
         req.Headers.Add("X-Device-Key", s.DeviceSecret ?? "");
-        // The response status is not checked, so only transport errors and timeouts surface to the
-        // caller.
-        await Http.SendAsync(req);
+        // Only an expired login (401) is looked at, and dropped; otherwise the response status is not
+        // checked, so only transport errors and timeouts surface to the caller.
+        if ((await Http.SendAsync(req)).StatusCode == HttpStatusCode.Unauthorized) _token = "";
     }
 
     public static string GetStr(JsonElement j, string key)

@@ -25,7 +25,7 @@ public static class ExamOssUpdate
         void Guard(Ctx c)
         {
             DeviceKey(c);
-            if (!st.ExamTokens.Contains(c.Req.Headers["X-Exam-Token"].ToString())) throw new Fail(403, "未登录或登录已过期");
+            if (!st.ExamTokens.Contains(c.Req.Headers["X-Exam-Token"].ToString())) throw new Fail(401, "未登录或登录已过期");
         }
         ExamSession Session(string token) => st.Sessions.TryGetValue(token, out var s) ? s : throw new Fail(404, "签到会话不存在");
 

@@ -370,6 +370,27 @@ public class ServiceJobTests
     }
 
     [Fact]
+    public async Task ExamSignin_LoginForgottenByServer_RefusedOnceThenLogsInAgain()
+    {
+        // An exam server of its own, started again on the same address: it no longer knows the login.
+        var app = ClassMasterServer.StubServer.Build("http://127.0.0.1:0");
+        await app.StartAsync();
+        var exam = new ScaninSettings { ExamBaseUrl = app.Urls.First() };
+        var deadline = DateTime.Now.AddMinutes(20).ToString("HH:mm");
+        var s = await ExamSigninService.CreateSessionAsync(exam, new List<string> { Cs1 }, deadline, "", 2, "teacher1");
+        await app.DisposeAsync();
+        app = ClassMasterServer.StubServer.Build(exam.ExamBaseUrl);
+        await app.StartAsync();
+        try
+        {
+            await Assert.ThrowsAnyAsync<Exception>(() => ExamSigninService.GetStatusAsync(exam, s.Token));
+            s = await ExamSigninService.CreateSessionAsync(exam, new List<string> { Cs1 }, deadline, "", 2, "teacher1");
+            Assert.Equal(0, (await ExamSigninService.GetStatusAsync(exam, s.Token)).Signed);
+        }
+        finally { await app.DisposeAsync(); }
+    }
+
+    [Fact]
     public async Task ExamSignin_LateCheckInScoresLow()
     {
         var s = await ExamSigninService.CreateSessionAsync(server.Exam, new List<string> { Sw1 }, DateTime.Now.AddMinutes(4).ToString("HH:mm"), "", 3, "counselor1");
