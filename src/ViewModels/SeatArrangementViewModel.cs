@@ -46,6 +46,7 @@ public partial class SeatArrangementViewModel : ObservableObject
             if (SetProperty(ref _viewMode, value))
             {
                 RebuildDisplayRows();
+                RebuildBandLabels();   // 色带顺序随视角镜像
                 OnPropertyChanged(nameof(IsTeacherView));
                 OnPropertyChanged(nameof(ViewModeText));
             }
@@ -124,12 +125,7 @@ public partial class SeatArrangementViewModel : ObservableObject
         foreach (var kv in ClassSeatPalette.MapFor(_classNames)) _classColors[kv.Key] = kv.Value;
 
         // 全局卡片大小一改就重摆色带宽度
-        CardSettingsService.Current.PropertyChanged += (_, e) =>
-        {
-            // Only a seat-width change affects band widths; other settings changes are ignored.
-            if (e.PropertyName == nameof(CardSettings.SeatButtonWidth))
-                RebuildBandLabels();
-        };
+        CardSettingsService.Current.PropertyChanged += OnCardSettingsChanged;
 
         // 旧版统一座位表（没带格局名）按里面记录的格局名改名归档
         MigrateLegacyFile();
@@ -160,7 +156,19 @@ public partial class SeatArrangementViewModel : ObservableObject
         foreach (var s in _seats.Where(s => s.StudentId == e.Id)) s.IsFocus = e.IsFocused;
     }
 
-    public void DetachFocus() => FocusStore.FocusChanged -= OnFocusChanged;
+    // Only a seat-width change affects band widths; other settings changes are ignored.
+    void OnCardSettingsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(CardSettings.SeatButtonWidth))
+            RebuildBandLabels();
+    }
+
+    // The window calls this when it closes, so neither global source keeps this view model alive.
+    public void DetachFocus()
+    {
+        FocusStore.FocusChanged -= OnFocusChanged;
+        CardSettingsService.Current.PropertyChanged -= OnCardSettingsChanged;
+    }
 
     // ── 自动保存系统 ──
     // 按「格局」各存一个文件

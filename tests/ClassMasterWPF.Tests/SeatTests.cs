@@ -55,6 +55,10 @@ public class SeatTests : IDisposable
         Assert.All(Seats(vm).Where(s => s.Col <= 3), s => Assert.StartsWith(_tag + "-A-", s.StudentId));
         Assert.All(Seats(vm).Where(s => s.StudentId.Contains("-B-")), s => Assert.InRange(s.Col, 4, 7));
         Assert.Equal(_tag + "B", Seats(vm).First(s => s.StudentId.Contains("-B-")).StudentClass);
+
+        // The teacher view mirrors the class bands along with the seats.
+        vm.ViewMode = SeatArrangementViewModel.SeatViewMode.Teacher;
+        Assert.Equal(new[] { _tag + "B", _tag + "A" }, vm.BandLabels.Select(l => l.ClassName));
     }
 
     [Fact]
