@@ -13,23 +13,27 @@ public static class CustomScoreStore
 {
     private static readonly string FilePath = Path.Combine(Environment.CurrentDirectory, "custom_scores.json");
     private static readonly JsonSerializerOptions Opt = new() { WriteIndented = true };
+    // Set when the last LoadAll met a file it could not read; SaveAll then leaves that file alone.
+    private static bool _unreadable;
 
     public static List<CustomScorePreset> LoadAll()
     {
+        _unreadable = false;
         try
         {
             if (!File.Exists(FilePath)) return new();
             var text = File.ReadAllText(FilePath);
             if (string.IsNullOrWhiteSpace(text)) return new();
-            // A corrupt or empty file reads as an empty list, so the next save overwrites whatever
-            // was in it.
+            // A corrupt or locked file reads as an empty list, and an edit made on that list is not
+            // written over it.
             return JsonSerializer.Deserialize<List<CustomScorePreset>>(text) ?? new();
         }
-        catch { return new(); }
+        catch { _unreadable = true; return new(); }
     }
 
     public static void SaveAll(List<CustomScorePreset> list)
     {
+        if (_unreadable) return;
         try { File.WriteAllText(FilePath, JsonSerializer.Serialize(list, Opt)); }
         catch { }
     }

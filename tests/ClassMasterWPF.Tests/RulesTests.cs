@@ -74,6 +74,10 @@ public class RulesTests
             Assert.Equal(new[] { "积极回答" }, CustomScoreStore.LoadAll().Select(p => p.Name));
             File.WriteAllText(file, "{broken");
             Assert.Empty(CustomScoreStore.LoadAll());
+            // A file that can't be read is left as it is: an edit doesn't write the empty list over it.
+            CustomScoreStore.Upsert(new CustomScorePreset { Name = "迟到", Value = -1 });
+            CustomScoreStore.Delete("积极回答");
+            Assert.Equal("{broken", File.ReadAllText(file));
         }
         finally { File.Delete(file); }
     }
