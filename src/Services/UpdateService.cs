@@ -134,7 +134,7 @@ public static class UpdateService
                 else progress?.Report(-1); // 大小未知，由 UI 走不定进度
             }
         }
-        catch (OperationCanceledException) { throw new UpdateException("更新已取消。"); }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw new UpdateException("更新已取消。"); }
         catch (Exception ex) { throw new UpdateException("下载更新包失败，请检查网络后重试。\n\n" + ex.Message); }
     }
 

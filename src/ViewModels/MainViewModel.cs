@@ -135,6 +135,7 @@ public partial class MainViewModel : ObservableObject
             var classes = await ApiService.GetClassesAsync();
             var prefs = await ApiService.GetPreferencesAsync();
 
+            var ticked = Classes.Where(c => c.IsSelected).Select(c => c.Id).ToHashSet();
             // Each class's OnChanged starts a reload. This flag makes ReloadStudentsAsync return
             // early until the whole list is built, and the single reload below replaces them all.
             _bulk = true;   // 先静音各班级的 OnChanged 重载，批量加载完只载一次
@@ -153,6 +154,8 @@ public partial class MainViewModel : ObservableObject
             }
             // 偏好班级：标记并默认选中
             foreach (var c in Classes.Where(c => c.Id == prefs.Item2)) { c.IsPreferred = true; c.IsSelected = true; }
+            // 重载前已勾选的班级恢复勾选（关闭规则/个人中心窗口后的重载）
+            foreach (var c in Classes.Where(c => ticked.Contains(c.Id))) c.IsSelected = true;
             _bulk = false;
 
             Rules.Clear();
@@ -641,8 +644,8 @@ public partial class MainViewModel : ObservableObject
     private void OpenRules()
     {
         new RuleManagerWindow { Owner = Application.Current.MainWindow }.ShowDialog();
-        // LoadAsync rebuilds the class list with only the preferred class ticked, so the other
-        // class ticks are cleared after this window closes.
+        // LoadAsync rebuilds the class list and ticks again the classes ticked before, and the
+        // preferred class.
         _ = LoadAsync();   // 关闭后刷新规则列表（增删改名称后立即同步）
     }
 
@@ -681,7 +684,7 @@ public partial class MainViewModel : ObservableObject
     {
         // 窗口关闭后刷新主界面（分数头像 + 班级列表，修改头像/班级选择会反映）
         new PersonalCenterWindow(this) { Owner = Application.Current.MainWindow }.ShowDialog();
-        // Same full LoadAsync as after the rule manager: only the preferred class stays ticked.
+        // Same full LoadAsync as after the rule manager: the ticked classes stay ticked.
         _ = LoadAsync();
     }
 

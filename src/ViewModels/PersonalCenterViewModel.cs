@@ -54,8 +54,8 @@ public partial class PersonalCenterViewModel : ObservableObject
         {
             var all = await ApiService.GetClassesAsync();
             var (selected, preferredId) = await ApiService.GetPreferencesAsync();
-            // Cleared only after both requests succeed, so a failed load keeps the previous list;
-            // errors here are swallowed without a message.
+            // Cleared only after both requests succeed, so a failed load keeps the previous list and
+            // shows the error.
             Classes.Clear();
             PreferredClassId = preferredId;
             foreach (var c in all)
@@ -71,7 +71,7 @@ public partial class PersonalCenterViewModel : ObservableObject
                 });
             }
         }
-        catch { }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "加载班级失败"); }
     }
 
     [RelayCommand]

@@ -97,6 +97,8 @@ public partial class RuleManagerViewModel : ObservableObject
             MessageBox.Show("分值必须为非零整数");
             return false;
         }
+        // The type carries the sign, so a typed "-3" is taken as 3 of the chosen type.
+        score = Math.Abs(score);
         return true;
     }
 

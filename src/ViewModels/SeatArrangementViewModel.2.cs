@@ -269,6 +269,7 @@ public partial class SeatArrangementViewModel : ObservableObject
                     item.StudentName = s.GetProperty("name").GetString() ?? "";
                 }
             }
+            AutoSave();
             MessageBox.Show("座位表已导入", "成功");
         }
         catch (Exception ex) { MessageBox.Show($"导入失败：{ex.Message}", "错误"); }

@@ -53,7 +53,7 @@ namespace ClassMasterWPF.Views
                 // filtering.
                 foreach (var (_, studentName) in students)
                 {
-                    var row = new List<string> { studentName };
+                    var row = new List<string> { CsvCell(studentName) };
                     foreach (var d in taughtDates)
                         row.Add(data.TryGetValue($"{studentName}_{d}", out var v) ? CsvCell(FormatCell(v)) : "");
                     csv.AppendLine(string.Join(",", row));
@@ -83,7 +83,7 @@ namespace ClassMasterWPF.Views
                 var csv = new System.Text.StringBuilder();
                 csv.AppendLine("学生姓名,加分总和,减分总和,总分");
                 foreach (var (name, add, sub, total) in students)
-                    csv.AppendLine($"{name},{add},{sub},{total}");
+                    csv.AppendLine($"{CsvCell(name)},{add},{sub},{total}");
                 await System.IO.File.WriteAllTextAsync(sfd.FileName, csv.ToString(), new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
                 MessageBox.Show("分数统计已导出", "成功");
             }

@@ -20,6 +20,7 @@ namespace ClassMasterWPF.Views
             // as into the view model.
             if (u.Length > 0) { _vm.Username = u; _vm.Password = p; PwdBox.Password = p; _vm.RememberPassword = true; }
             Loaded += async (_, _) => await LoadQrAsync();
+            Closed += (_, _) => _timer?.Stop();   // 密码登录或关窗后不再轮询扫码状态
         }
         private void PwdBox_PasswordChanged(object sender, RoutedEventArgs e) => _vm.Password = PwdBox.Password;
         private void PwdBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) _vm.LoginCommand.Execute(null); }

@@ -122,11 +122,10 @@ namespace ClassMasterWPF.Views
 
         private static bool SameClass(string a, string b)
         {
-            // Only the digits of each class name are compared, so "Grade 1 Class 3" and "13"
-            // match. A name with no digits never matches anything, so it drops those students from
-            // the roster.
-            string na = new((a ?? "").Where(char.IsDigit).ToArray());
-            string nb = new((b ?? "").Where(char.IsDigit).ToArray());
+            // The roster's class names are the ones the main window loaded the students by, so the
+            // whole trimmed name is compared.
+            string na = (a ?? "").Trim();
+            string nb = (b ?? "").Trim();
             return na.Length > 0 && na == nb;
         }
 
@@ -282,6 +281,7 @@ namespace ClassMasterWPF.Views
                 _notifiedCheckins.Clear();
                 _lastMissing = new();
                 MissingText.Text = "签到结束后显示";
+                _lastSlot = -1;   // the new session's code is drawn even within the last code's slot
 
                 ScaninSignals.RaiseStarted();
                 DrawQr();
@@ -369,14 +369,14 @@ namespace ClassMasterWPF.Views
                         ? "N:" + (it.StudentName ?? "").Trim()
                         : "S:" + it.StudentNo.Trim()),
                     StringComparer.OrdinalIgnoreCase);
-                // Distinct works on names, so two missing students with the same name show up as
-                // one entry.
+                // Distinct works on students, so two missing students with the same name show up as
+                // two entries.
                 _lastMissing = _roster
                     .Where(s => !signed.Contains(string.IsNullOrWhiteSpace(s.Model.StudentNumber)
                         ? "N:" + (s.Name ?? "").Trim()
                         : "S:" + s.Model.StudentNumber.Trim()))
-                    .Select(s => s.Name)
                     .Distinct()
+                    .Select(s => s.Name)
                     .ToList();
                 MissingText.Text = _lastMissing.Count == 0
                     ? "已全部签到"

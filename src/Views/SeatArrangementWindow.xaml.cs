@@ -158,6 +158,7 @@ namespace ClassMasterWPF.Views
             }
 
             // 缓存里没有缩略图 → 在后台现抓一份，抓回来后只更新当前仍在悬停的那一个学生
+            SeatAvatarImage.Source = null;   // not the previous student's picture meanwhile
             var bmp = await AvatarService.GetAvatarAsync(student.Model);
             if (bmp == null) return;
 
@@ -514,8 +515,8 @@ namespace ClassMasterWPF.Views
                     "suspend" => "休学",
                     _ => "在读"
                 };
-                Title = $"座位安排 - 已将 {seat.StudentName} 设为{statusText}";
-                MessageBox.Show($"已将 {seat.StudentName} 设为{statusText}。", "成功");
+                Title = $"座位安排 - 已将 {student.Name} 设为{statusText}";
+                MessageBox.Show($"已将 {student.Name} 设为{statusText}。", "成功");
             }
             catch (Exception ex)
             {

@@ -53,7 +53,7 @@ namespace ClassMasterWPF.Views
             }
             finally
             {
-                SaveBtn.IsEnabled = true;
+                SaveBtn.IsEnabled = _items.Count > 0;
             }
         }
 

@@ -26,8 +26,8 @@ namespace ClassMasterWPF.Views
 
         private async Task LoadAsync()
         {
-            // Save stays disabled until both requests finish, and finally turns it back on
-            // whatever the outcome.
+            // Save stays disabled until both requests finish, and finally turns it back on only
+            // when the classes are listed, so a failed load can't save an empty list.
             SaveBtn.IsEnabled = false;
             try
             {
@@ -54,7 +54,7 @@ namespace ClassMasterWPF.Views
             }
             finally
             {
-                SaveBtn.IsEnabled = true;
+                SaveBtn.IsEnabled = _items.Count > 0;
             }
         }
 

@@ -15,9 +15,6 @@ namespace ClassMasterWPF.Views
         public TeacherCreateWindow()
         {
             InitializeComponent();
-            // The password box is prefilled, so an account can be created without typing a
-            // password.
-            PasswordBox.Password = "123456";
             RoleBox.SelectedIndex = 0;
             ClassList.ItemsSource = _items;
             Loaded += async (_, __) => await LoadAsync();

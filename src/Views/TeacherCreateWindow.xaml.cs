@@ -17,7 +17,6 @@ namespace ClassMasterWPF.Views
         public TeacherCreateWindow()
         {
             InitializeComponent();
-            PasswordBox.Password = "123456";
             RoleBox.SelectedIndex = 0;
             ClassList.ItemsSource = _items;
             Loaded += async (_, _) => await LoadAsync();
