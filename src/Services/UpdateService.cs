@@ -86,22 +86,22 @@ public static class UpdateService
 
         // ---- 选安装包：满足条件时用 lite，否则按当前布局取 full/slim -------------------------------
         var pkgs = root?["packages"];
-        bool blinkPatch = false;
+        bool useLite = false;
         var lite = pkgs?["lite"];
         string minVer = lite?["minVersion"]?.ToString() ?? "";
         if (lite != null && Version.TryParse(minVer, out var minV)
             && Norm(CurrentVersion) >= Norm(minV)
-            && CanUseLite()) blinkPatch = true;
+            && CanUseLite()) useLite = true;
 
         bool self = IsSelfContained();
-        string @pick = blinkPatch ? "lite" : (self ? "full" : "slim");
-        var picked = pkgs?[@pick] ?? throw new UpdateException($"更新清单中缺少 {@pick} 更新包地址。");
+        string pick = useLite ? "lite" : (self ? "full" : "slim");
+        var picked = pkgs?[pick] ?? throw new UpdateException($"更新清单中缺少 {pick} 更新包地址。");
         info.DownloadUrl = picked["url"]?.ToString() ?? "";
         if (string.IsNullOrWhiteSpace(info.DownloadUrl))
             throw new UpdateException("更新包地址为空，请联系管理员。");
         info.Size = long.TryParse(picked["size"]?.ToString(), out var size) ? size : 0;
         info.PickedFull = self;
-        info.PickedLite = blinkPatch;
+        info.PickedLite = useLite;
         return info;
     }
 

@@ -143,7 +143,7 @@ public partial class MainViewModel : ObservableObject
             foreach (var c in classes)
             {
                 // 仅显示用户配置选中的班级；未配置选择（首次登录）则显示全部
-                if (prefs.Item1 != null && !prefs.Item1.Contains(c.Id)) continue;
+                if (prefs.classIds != null && !prefs.classIds.Contains(c.Id)) continue;
                 Classes.Add(new ClassItemViewModel
                 {
                     Id = c.Id,
@@ -153,7 +153,7 @@ public partial class MainViewModel : ObservableObject
                 });
             }
             // 偏好班级：标记并默认选中
-            foreach (var c in Classes.Where(c => c.Id == prefs.Item2)) { c.IsPreferred = true; c.IsSelected = true; }
+            foreach (var c in Classes.Where(c => c.Id == prefs.preferredClassId)) { c.IsPreferred = true; c.IsSelected = true; }
             // 重载前已勾选的班级恢复勾选（关闭规则/个人中心窗口后的重载）
             foreach (var c in Classes.Where(c => ticked.Contains(c.Id))) c.IsSelected = true;
             _bulk = false;
@@ -494,12 +494,12 @@ public partial class MainViewModel : ObservableObject
         if (dlg.ShowDialog() == true) _ = ReloadStudentsAsync();
     }
 
-    /// <summary>新增学生：只向「左侧已选勾选的班级」添加（§8.4.2）</summary>
+    /// <summary>新增学生：只向「左侧已选勾选的班级」添加</summary>
     [RelayCommand]
     private async Task AddStudentAsync()
     {
         // Returns silently for non-admins, with no message.
-        if (ClassMasterWPF.Services.Session.Role != "admin") return;   // §16.2 仅管理员
+        if (ClassMasterWPF.Services.Session.Role != "admin") return;   // 仅管理员
         var selected = Classes.Where(c => c.IsSelected).Select(c => c.Name).ToList();
         if (selected.Count == 0)
         {
@@ -594,7 +594,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>更换班级：将该生转到另一个（可跨学校的）班级（§16.4.6）</summary>
+    /// <summary>更换班级：将该生转到另一个（可跨学校的）班级</summary>
     [RelayCommand]
     private async Task ChangeStudentClassAsync(StudentViewModel s)
     {

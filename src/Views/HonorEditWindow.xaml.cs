@@ -112,12 +112,12 @@ public partial class HonorEditWindow : Window
         var total = _meta.Score(lv, gd);
         // First cannot miss here, because lv and gd come from the selected items of these same
         // lists.
-        var teamW = _meta.Levels.First(o => o.Key == lv).Weight;
+        var levelW = _meta.Levels.First(o => o.Key == lv).Weight;
         var gradeW = _meta.Grades.First(o => o.Key == gd).Weight;
         // For example, level weight 3 and grade weight 2 show "（3 × 2）" under the total that Score
         // returned.
         ScoreText.Text = $"{_meta.LabelOfLevel(lv)} · {_meta.LabelOfGrade(gd)}　=　{total} 分" +
-                         $"\n（{teamW} × {gradeW}）";
+                         $"\n（{levelW} × {gradeW}）";
     }
 
     /// <summary>

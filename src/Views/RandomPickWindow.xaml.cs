@@ -171,24 +171,24 @@ public partial class RandomPickWindow : Window
         double maxScore = scores.Max();
         double span = maxScore - minScore;
         // Example: totals 10, 20, 30 give span 20 and weights 4, 2.5, 1.
-        var withW = wall.Select(s => 1.0 + BalanceFactor * (span <= 0 ? 0.0 : (maxScore - s.TotalScore) / span)).ToList();
+        var weights = wall.Select(s => 1.0 + BalanceFactor * (span <= 0 ? 0.0 : (maxScore - s.TotalScore) / span)).ToList();
 
         double[] start = new double[len];
         double runningSum = 0;
         // 起始下标 s 覆盖 wall[s] ... wall[s+count-1] (mod len)，
         // 以这 count 个学生的权重之和作为该起始下标的权重。
         for (int i = 0; i < count; i++)
-            runningSum += withW[i % len];
+            runningSum += weights[i % len];
         for (int s = 0; s < len; s++)
         {
             start[s] = runningSum;
-            runningSum -= withW[s];
-            runningSum += withW[(s + count) % len];
+            runningSum -= weights[s];
+            runningSum += weights[(s + count) % len];
         }
-        double span2 = start.Sum();
+        double totalWeight = start.Sum();
         // Roulette pick over the start weights; the final return only covers floating-point
         // rounding at the top end.
-        double rand = _rnd.NextDouble() * span2;
+        double rand = _rnd.NextDouble() * totalWeight;
         double cum = 0;
         for (int s = 0; s < len; s++)
         {

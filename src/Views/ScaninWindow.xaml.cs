@@ -104,7 +104,7 @@ namespace ClassMasterWPF.Views
             }
             // Start stays disabled when no class name is usable.
             StartBtn.IsEnabled = _choices.Count > 0;
-            UpdateInfo.Text = _choices.Count > 0
+            SessionInfo.Text = _choices.Count > 0
                 ? $"签到班级取自主界面勾选（共 {_choices.Count} 个）；本窗口不可修改"
                 : "主界面未勾选任何班级，请回主界面勾选后重新打开本窗口";
             return Task.CompletedTask;
@@ -160,9 +160,9 @@ namespace ClassMasterWPF.Views
         private static DateTime TodayAt(string hhmm)
         {
             var parts = hhmm.Split(':');
-            var now = DateTime.Today;
+            var today = DateTime.Today;
             // int.Parse throws on a malformed Tag. Every time-point Tag must be "HH:mm".
-            return now.AddHours(int.Parse(parts[0])).AddMinutes(int.Parse(parts[1]));
+            return today.AddHours(int.Parse(parts[0])).AddMinutes(int.Parse(parts[1]));
         }
 
         /// <summary>截止时间按钮中只高亮当前选中的那一个。</summary>
@@ -253,7 +253,7 @@ namespace ClassMasterWPF.Views
             StartBtn.IsEnabled = false;
             try
             {
-                UpdateInfo.Text = "正在连接考试后端建会话…";
+                SessionInfo.Text = "正在连接考试后端建会话…";
                 int teacherId = Session.TeacherId;
                 string teacherName = Session.Username ?? "";
                 var session = await ExamSigninService.CreateSessionAsync(
@@ -274,7 +274,7 @@ namespace ClassMasterWPF.Views
                 CountText.Text = $"{string.Join("+", session.ClassNames.Count > 0 ? session.ClassNames : new List<string> { session.ClassName })} · 截止 {session.Deadline}";
                 DeadlineHint.Text = $"本节截止 {session.Deadline}；过点后学生扫码会被拒绝。";
                 CloseBtn.IsEnabled = true;
-                UpdateInfo.Text = $"会话已建立 · 码每 {session.SlotSeconds} 秒更新 · 教师 {teacherName} · 加分 {scoreHigh}/{scoreMid}/{scoreLow}";
+                SessionInfo.Text = $"会话已建立 · 码每 {session.SlotSeconds} 秒更新 · 教师 {teacherName} · 加分 {scoreHigh}/{scoreMid}/{scoreLow}";
                 // Rows, the set of signalled students and the missing list are cleared so nothing
                 // carries over from the previous session.
                 _rows.Clear();
@@ -292,7 +292,7 @@ namespace ClassMasterWPF.Views
             catch (Exception ex)
             {
                 MessageBox.Show($"开始签到失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
-                UpdateInfo.Text = $"建会话失败：{ex.Message}";
+                SessionInfo.Text = $"建会话失败：{ex.Message}";
             }
             finally
             {
@@ -315,7 +315,7 @@ namespace ClassMasterWPF.Views
             int slot = ScaninCodeService.CurrentSlot();
             // Seconds left until the next 5-second boundary, always in 1..5 and never 0. At Unix
             // time 1700000003 it shows 5 - 3 = 2.
-            int remain = 5 - (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() % 5);
+            int remain = ScaninCodeService.SlotSeconds - (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() % ScaninCodeService.SlotSeconds);
             CountdownText.Text = remain.ToString();
             // The timer ticks every second, but the image is rebuilt only when the slot number
             // changes. Other ticks only update the countdown.

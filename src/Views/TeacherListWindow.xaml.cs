@@ -55,8 +55,8 @@ namespace ClassMasterWPF.Views
             if (TeacherGrid.SelectedItem is not Teacher selected)
                 return;
 
-            var c = new TeacherActivityWindow(selected) { Owner = this };
-            c.ShowDialog();
+            var w = new TeacherActivityWindow(selected) { Owner = this };
+            w.ShowDialog();
         }
 
         private void SetClasses_Click(object sender, RoutedEventArgs e)
