@@ -155,7 +155,7 @@ namespace ClassMasterWPF.Services
         {
             // Uses local time against the file's last write time. For example, a file written 70.5
             // days ago counts as expired.
-            return (DateTime.Now - File.GetLastWriteTime(path)).TotalDays > 70;
+            return (DateTime.Now - File.GetLastWriteTime(path)).TotalDays > CacheService.CacheDays;
         }
 
         private static string Safe(string s)

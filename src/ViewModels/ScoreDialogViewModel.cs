@@ -118,9 +118,9 @@ public partial class ScoreDialogViewModel : ObservableObject
             MessageBox.Show("请输入正整数分值", "提示");
             return Task.CompletedTask;
         }
-        if (v > 5)
+        if (v > ApiService.MaxCustomScore)
         {
-            MessageBox.Show($"自定义加分最多为 {5} 分，请输入 1~{5} 之间的分值", "超出上限");
+            MessageBox.Show($"自定义加分最多为 {ApiService.MaxCustomScore} 分，请输入 1~{ApiService.MaxCustomScore} 之间的分值", "超出上限");
             return Task.CompletedTask;
         }
         string reason = string.IsNullOrWhiteSpace(Remark) ? "自定义加分" : Remark.Trim();
@@ -136,9 +136,9 @@ public partial class ScoreDialogViewModel : ObservableObject
             MessageBox.Show("请输入正整数分值", "提示");
             return Task.CompletedTask;
         }
-        if (v > 5)
+        if (v > ApiService.MaxCustomScore)
         {
-            MessageBox.Show($"自定义扣分最多为 {5} 分，请输入 1~{5} 之间的分值", "超出上限");
+            MessageBox.Show($"自定义扣分最多为 {ApiService.MaxCustomScore} 分，请输入 1~{ApiService.MaxCustomScore} 之间的分值", "超出上限");
             return Task.CompletedTask;
         }
         string reason = string.IsNullOrWhiteSpace(Remark) ? "自定义扣分" : Remark.Trim();
@@ -183,9 +183,9 @@ public partial class ScoreDialogViewModel : ObservableObject
             MessageBox.Show("请先在「分值」里填一个正整数（1~5），再保存为常用。", "提示");
             return;
         }
-        if (v > 5)
+        if (v > ApiService.MaxCustomScore)
         {
-            MessageBox.Show($"自定义分值最多为 {5} 分。", "超出上限");
+            MessageBox.Show($"自定义分值最多为 {ApiService.MaxCustomScore} 分。", "超出上限");
             return;
         }
         // Before any custom score has been applied, the preset is saved as a bonus.
@@ -215,9 +215,9 @@ public partial class ScoreDialogViewModel : ObservableObject
             MessageBox.Show("请在「分值」里填一个正整数（1~5）。", "提示");
             return;
         }
-        if (v > 5)
+        if (v > ApiService.MaxCustomScore)
         {
-            MessageBox.Show($"自定义分值最多为 {5} 分。", "超出上限");
+            MessageBox.Show($"自定义分值最多为 {ApiService.MaxCustomScore} 分。", "超出上限");
             return;
         }
         // Captured before Rename and the reload that refills Presets.

@@ -44,9 +44,9 @@ public partial class BatchScoreDialog : Window
             MessageBox.Show("请输入正整数分值", "提示");
             return;
         }
-        if (v > 5)
+        if (v > ApiService.MaxCustomScore)
         {
-            MessageBox.Show($"自定义{kind}最多为 {5} 分，请输入 1~{5} 之间的分值", "超出上限");
+            MessageBox.Show($"自定义{kind}最多为 {ApiService.MaxCustomScore} 分，请输入 1~{ApiService.MaxCustomScore} 之间的分值", "超出上限");
             return;
         }
         string reason = string.IsNullOrWhiteSpace(ReasonBox.Text) ? "自定义" + kind : ReasonBox.Text.Trim();

@@ -142,6 +142,6 @@ public class RulesTests
     {
         Assert.Equal("EZS1.tok.12345.4c0b42e5cebbe115", ScaninCodeService.BuildCode("EZS1", "tok", "sec", 12345));
         Assert.NotEqual(ScaninCodeService.BuildCode("EZS1", "tok", "sec", 12346), ScaninCodeService.BuildCode("EZS1", "tok", "sec", 12345));
-        Assert.InRange(ScaninCodeService.CurrentSlot(), DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 5 - 1, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 5);
+        Assert.InRange(ScaninCodeService.CurrentSlot(), DateTimeOffset.UtcNow.ToUnixTimeSeconds() / ScaninCodeService.SlotSeconds - 1, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / ScaninCodeService.SlotSeconds);
     }
 }
