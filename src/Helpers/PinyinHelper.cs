@@ -12,10 +12,9 @@ namespace ClassMasterWPF.Helpers
         public static char GetFirstLetter(string text)
         {
             if (string.IsNullOrEmpty(text)) return '#';
-            var s = text;
-            for (int i = 0; i < s.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                char c = s[i];
+                char c = text[i];
                 if (c >= 'a' && c <= 'z') return char.ToUpper(c);
                 if (c >= 'A' && c <= 'Z') return c;
                 // Only characters in this Han range are looked up; anything outside it is skipped

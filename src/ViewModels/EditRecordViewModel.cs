@@ -48,7 +48,7 @@ public partial class EditRecordViewModel : ObservableObject
         {
             // Only the magnitude is seeded because the sign comes from which button is pressed: a
             // -3 record seeds "3".
-            CustomScore = System.Math.Abs(rec.Score).ToString();
+            CustomScore = Math.Abs(rec.Score).ToString();
             Remark = rec.Reason;
         }
     }

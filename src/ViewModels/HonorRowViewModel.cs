@@ -21,10 +21,10 @@ public class HonorRowViewModel
         get
         {
             var parts = new System.Collections.Generic.List<string>();
-            if (!string.IsNullOrEmpty(Model.AwardedDate)) parts.Add(Model.AwardedDate!);
-            if (!string.IsNullOrEmpty(Model.Issuer)) parts.Add(Model.Issuer!);
+            if (!string.IsNullOrEmpty(Model.AwardedDate)) parts.Add(Model.AwardedDate);
+            if (!string.IsNullOrEmpty(Model.Issuer)) parts.Add(Model.Issuer);
             if (!string.IsNullOrEmpty(Model.CertNo)) parts.Add("证书号 " + Model.CertNo);
-            if (!string.IsNullOrEmpty(Model.Note)) parts.Add(Model.Note!);
+            if (!string.IsNullOrEmpty(Model.Note)) parts.Add(Model.Note);
             // Empty fields are skipped, so separators never double up. If every field is empty,
             // the result is "".
             return string.Join("　·　", parts);

@@ -18,7 +18,7 @@ public partial class RecordRow : ObservableObject
     /// <summary>True if the logged-in user owns this record and it's within 30 days.</summary>
     public bool CanDelete =>
         Rec.TeacherName == Session.Username &&
-        (System.DateTime.Now - Rec.CreatedAt).TotalDays <= 30;
+        (DateTime.Now - Rec.CreatedAt).TotalDays <= 30;
 
     /// <summary>
     /// Editing follows the same rule as deleting: the record's own teacher, and no more than 30

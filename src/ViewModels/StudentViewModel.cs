@@ -121,7 +121,7 @@ namespace ClassMasterWPF.ViewModels
                 var m = left.Value.Minutes;
                 // Under one hour the minutes floor at 1, so 40 seconds left shows "1 分钟" rather
                 // than "0 分钟".
-                return h >= 1 ? $"{h} 小时 {m} 分" : $"{(Math.Max(1, m))} 分钟";
+                return h >= 1 ? $"{h} 小时 {m} 分" : $"{Math.Max(1, m)} 分钟";
             }
         }
 

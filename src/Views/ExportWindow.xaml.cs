@@ -55,7 +55,7 @@ namespace ClassMasterWPF.Views
                 {
                     var row = new List<string> { CsvCell(studentName) };
                     foreach (var d in taughtDates)
-                        row.Add(data.TryGetValue($"{studentName}_{d}", out var v) ? CsvCell(FormatCell(v)) : "");
+                        row.Add(data.TryGetValue($"{studentName}_{d}", out var v) ? CsvCell(v) : "");
                     csv.AppendLine(string.Join(",", row));
                 }
                 // The UTF-8 BOM lets spreadsheet programs detect the encoding of the Chinese
@@ -89,8 +89,6 @@ namespace ClassMasterWPF.Views
             }
             catch (Exception ex) { MessageBox.Show(ex.Message, "导出失败", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
-
-        private static string FormatCell(string? v) => $"{v}";
 
         /// <summary>Prevents commas in cell values from splitting columns.</summary>
         private static string CsvCell(string v) => v.Contains(',') || v.Contains('"') ? $"\"{v.Replace("\"", "\"\"")}\"" : v;

@@ -63,7 +63,7 @@ namespace ClassMasterWPF.Views
                 if (st == "scanned" || st == "pending_confirm") { QrStatus.Text = "已扫码，请在手机上确认"; return; }
                 // Any of the three success words counts as confirmed; an empty role falls back to
                 // "teacher".
-                if (st == "success" || st == "confirmed" || st == "ok") { _timer?.Stop(); Session.TeacherId = ApiService.I(data, "teacher_id"); Session.Username = ApiService.S(data, "username"); var role = ApiService.S(data, "role"); Session.Role = role is { } rv && rv.Length > 0 ? rv : "teacher"; OpenMain(); return; }
+                if (st == "success" || st == "confirmed" || st == "ok") { _timer?.Stop(); Session.TeacherId = ApiService.I(data, "teacher_id"); Session.Username = ApiService.S(data, "username"); var role = ApiService.S(data, "role"); Session.Role = role.Length > 0 ? role : "teacher"; OpenMain(); return; }
                 if (st == "expired") { _timer?.Stop(); QrStatus.Text = "二维码已过期，请重新打开登录"; }
             }
             catch { }
