@@ -14,14 +14,14 @@ namespace ClassMasterWPF.ViewModels
         public int Row { get; set; }
         public int Col { get; set; }
 
-        // [修复1.3.47] 分组装饰只标「用户在 colGroups 中显式声明的边界」, 中间列不再无条件插入
+        // 分组装饰只标「用户在 RoomLayout.Groups 中显式声明的边界」, 中间列不再无条件插入
         // GroupStart => 这一列是分组起始 (即两侧有分隔线/空白)
         // GroupEnd   => 这一列是分组结束
         public bool GroupStart { get; set; }
         public bool GroupEnd { get; set; }
 
         /// <summary>
-        /// 仅当 true 时由 GroupBorderConverter 画左边框；仅显示时由 WatermarkPresenter 使用。
+        /// 仅当 true 时座位模板在左侧留出过道（SeatArrangementWindow.xaml 的 DataTrigger）。
         /// 与 <see cref="GroupStart"/> 分开，保证分组装饰与教室水印的职责独立。
         /// </summary>
         [ObservableProperty]
@@ -54,7 +54,7 @@ namespace ClassMasterWPF.ViewModels
         [ObservableProperty]
         private bool signinDimmed;
 
-        // [v1.3.48] 用户在座位上划定的匹配优先级: 低优先级座位只有在「其他座位都装满了」才会被用上.
+        // 用户在座位上划定的匹配优先级: 低优先级座位只有在「其他座位都装满了」才会被用上.
         //           用在那种面积够大但座位配备稀疏的公共教室(小部分座位有仪器、电脑配得很稀, 其余都是闲椅, 也得坐满).
         public bool LowPriority { get; set; }
 

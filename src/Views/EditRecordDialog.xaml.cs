@@ -6,7 +6,7 @@ using ClassMasterWPF.ViewModels;
 
 namespace ClassMasterWPF.Views;
 
-/// <summary>记录编辑弹窗（匹配（T3）/ 自由输入（T4）两个 tab，按条目 type 默认开哪个）。</summary>
+/// <summary>记录编辑弹窗（匹配 / 自由输入两个 tab，按条目 type 默认开哪个）。</summary>
 public partial class EditRecordDialog : Window
 {
     private readonly EditRecordViewModel _vm;
