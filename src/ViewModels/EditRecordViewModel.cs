@@ -19,7 +19,7 @@ namespace ClassMasterWPF.ViewModels;
 /// </summary>
 public partial class EditRecordViewModel : ObservableObject
 {
-    private const int MaxCustomScore = 5;
+    private const int MaxCustomScore = ApiService.MaxCustomScore;
 
     public RecordItem Rec { get; }
     public List<Rule> BonusRules { get; }
